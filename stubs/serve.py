@@ -9,7 +9,7 @@ folder, port = sys.argv[1], int(sys.argv[2])
 
 
 class Handler(http.server.SimpleHTTPRequestHandler):
-    extensions_map = {"": "text/html"}  # tracker pages have no extension
+    extensions_map = {"": "text/html; charset=utf-8"}  # tracker pages have no extension
 
     def send_error(self, code, message=None, explain=None):
         page = os.path.join(folder, "404.html")
