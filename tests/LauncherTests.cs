@@ -20,12 +20,13 @@ public class StartTests
     Assert.Contains("milavex", Launcher.Get($"http://localhost:{port}/api/ping").Body);
 
     using var busy = new Launcher();
-    var holder = new TcpListener(IPAddress.Loopback, Launcher.FreePort());
+    int held = Launcher.FreePort();
+    var holder = new TcpListener(IPAddress.Loopback, held);
     holder.Start();
     try {
-      busy.Start(((IPEndPoint)holder.LocalEndpoint).Port, "--no-window");
+      busy.Start(held, "--no-window");
       int moved = busy.StartedPort();
-      Assert.NotEqual(((IPEndPoint)holder.LocalEndpoint).Port, moved);
+      Assert.NotEqual(held, moved);
       Assert.Contains("milavex", Launcher.Get($"http://localhost:{moved}/api/ping").Body);
     } finally { holder.Stop(); }
   }
