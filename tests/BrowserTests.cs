@@ -57,7 +57,7 @@ public class BrowserTests
     using var l = new Launcher();
     string stats = "<h1>{0}</h1><p>Ranked Doubles 2v2 Champion I 1215</p><p>Ranked Duel 1v1 Diamond II {1}</p>";
     l.Write("tracker/rocket-league/profile/epic/Alpha/overview", string.Format(stats, "Alpha", 1032));
-    l.Write("tracker/rocket-league/profile/epic/Zoé Bravo/overview", string.Format(stats, "Zoé Bravo", 987));
+    l.Write("tracker/rocket-league/profile/epic/Zoé Bravo 🚀/overview", string.Format(stats, "Zoé Bravo 🚀", 987));
     l.Write("tracker/rocket-league/profile/epic/Cloud/overview", "<title>Just a moment...</title><p>Just a moment...</p>");
     l.Write("tracker/rocket-league/profile/epic/Empty/overview", "");
     l.Write("tracker/404.html", "<h1>PLAYER NOT FOUND</h1>");
@@ -68,7 +68,7 @@ public class BrowserTests
     try {
       l.StartedPort();
       WaitForWindow(port);
-      foreach (var (name, q, rating) in new[] { ("Alpha", "Alpha", "1032"), ("Zoé Bravo", "Zo%C3%A9+Bravo", "987") }) {
+      foreach (var (name, q, rating) in new[] { ("Alpha", "Alpha", "1032"), ("Zoé Bravo 🚀", "Zo%C3%A9+Bravo+%F0%9F%9A%80", "987") }) {
         var r = Launcher.Get(api + Uri.EscapeDataString(Tracker + "epic/") + q + "/overview");
         Assert.Equal(200, r.Code);
         string text = JsonDocument.Parse(r.Body).RootElement.GetProperty("text").GetString();
